@@ -27,6 +27,8 @@ namespace AlreTro.EngineStripping
 
 		public BuildReport Report => _report;
 
+		public IEnumerable<TypeDefinition> TypesInScenes => _managedTypeToSceneDataTable.Keys;
+
 		public void AddTypeInScene(EditorToLinkerData.TypeInSceneData typeInSceneData)
 		{
 			if ((typeInSceneData.IsNativeOnly() || typeInSceneData.IsEditorType()) && typeInSceneData.IsTypeInEngineModule())

@@ -1,5 +1,7 @@
 using NiceIO;
 using System.Collections.ObjectModel;
+using System.IO;
+using Newtonsoft.Json;
 using AlreTro.EngineStripping;
 
 namespace AlreTro.EngineStripping
@@ -16,6 +18,19 @@ namespace AlreTro.EngineStripping
 			Name = name;
 			Strippable = strippable;
 			Dependencies = dependencies ?? new ReadOnlyCollection<string>(new string[0]);
+		}
+	}
+
+	/// <summary>
+	/// The engine's modules.asset, as JSON: {"modules":[{"name":"Audio","strippable":true,"dependencies":["Core"]}]}
+	/// </summary>
+	public class ModulesAssetFile
+	{
+		public ModuleAsset[] Modules;
+
+		public static ModulesAssetFile Read(NPath path)
+		{
+			return JsonConvert.DeserializeObject<ModulesAssetFile>(File.ReadAllText(path));
 		}
 	}
 }
