@@ -15,11 +15,13 @@ namespace AlreTro.Tests
     {
         protected static readonly string MonoLibraries = Path.GetDirectoryName(typeof(object).Assembly.Location);
         protected readonly string Dir = Path.Combine(Path.GetTempPath(), "alretro-" + Guid.NewGuid().ToString("N"));
-        protected string Out => Path.Combine(Dir, "out");
+        protected readonly string Out = "out";
 
+        // The output folder is given relative to the test's folder, as a user would.
         protected LinkerTest()
         {
             Directory.CreateDirectory(Dir);
+            Environment.CurrentDirectory = Dir;
         }
 
         public void Dispose() => Directory.Delete(Dir, true);

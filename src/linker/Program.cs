@@ -59,7 +59,7 @@ namespace AlreTro
             roots.ForEach(markStep.MarkAssembly);
             markStep.Process();
 
-            var output = LinkerOptions.OutputDirectory.ToNPath();
+            var output = Path.GetFullPath(LinkerOptions.OutputDirectory).ToNPath();
             var troubleshooting = output.Combine(PreserveGenerator.LinkXmlTroubleshootingDirectoryName);
             Directory.CreateDirectory(output);
             if (!context.DisableEngineModuleSupport)
