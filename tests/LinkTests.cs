@@ -41,9 +41,9 @@ namespace Unity.Entities { public class ComponentSystem {} }
 public class MySystem : Unity.Entities.ComponentSystem {}");
             var app = Compile("App", @"public class App { public static void Run() {
     System.Console.WriteLine(typeof(ComUser)); System.Console.WriteLine(typeof(UnityEngine.Native)); System.Console.WriteLine(typeof(MySystem));
-    System.Console.WriteLine(typeof(System.Collections.SortedList));
+    System.Console.WriteLine(typeof(System.Collections.BitArray)); System.Console.WriteLine(typeof(System.Net.WebRequest));
     Callbacks.OnCall(); Callbacks.s_Value = 1;
-    System.Security.Cryptography.CryptoConfig.CreateFromName(""SHA1""); } }", "Lib.dll");
+    System.Security.Cryptography.CryptoConfig.CreateFromName(""SHA1""); } }", "Lib.dll", "System.dll");
 
             Assert.Equal(0, Link("--include-assembly=" + app, "--used-attrs-only", "--dotnetruntime=il2cpp").code);
             Assert.True(Has(Linked("Lib", "IComThing"), "Call") && Has(Linked("Lib", "ComUser"), "Call"));
@@ -54,13 +54,14 @@ public class MySystem : Unity.Entities.ComponentSystem {}");
                 callbacks.Methods.Single(m => m.Name == "OnCall").CustomAttributes.Select(a => a.AttributeType.Name).OrderBy(n => n));
             Assert.Empty(callbacks.Fields.Single().CustomAttributes);
             Assert.True(Has(Linked("mscorlib", "System.Security.Cryptography.RIPEMD160Managed"), ".ctor"));
+            Assert.True(Has(Linked("System", "System.Net.FtpWebRequestCreator"), "Create"));
             Assert.False(Has(Linked("Lib", "MySystem"), ".ctor"));
-            Assert.False(Has(Linked("mscorlib", "System.Collections.SortedList"), "Clone"));
+            Assert.False(Has(Linked("mscorlib", "System.Collections.BitArray"), "Clone"));
 
             Assert.Equal(0, Link("--include-assembly=" + app, "--dotnetprofile=dots").code);
             Assert.True(Has(Linked("Lib", "MySystem"), ".ctor"));
             Assert.Equal(0, Link("--include-assembly=" + app, "--dotnetprofile=legacy").code);
-            Assert.True(Has(Linked("mscorlib", "System.Collections.SortedList"), "Clone"));
+            Assert.True(Has(Linked("mscorlib", "System.Collections.BitArray"), "Clone"));
         }
 
         [Fact]
