@@ -50,13 +50,12 @@ namespace AlreTro.Steps
         public void MarkAssembly(AssemblyDefinition assembly)
         {
             _roots.Add(assembly);
-            foreach (var type in assembly.AllDefinedTypes())
-            {
-                MarkType(type);
-                foreach (var member in type.Methods.Concat<IMemberDefinition>(type.Fields).Concat(type.Properties).Concat(type.Events))
-                    MarkRoot(member);
-            }
+            foreach (var member in assembly.AllDefinedTypes().SelectMany(TypeAndMembers))
+                MarkRoot(member);
         }
+
+        internal static IEnumerable<IMemberDefinition> TypeAndMembers(TypeDefinition type) =>
+            type.Methods.Concat<IMemberDefinition>(type.Fields).Concat(type.Properties).Concat(type.Events).Concat(new[] { type });
 
         public void MarkRoot(IMemberDefinition member)
         {

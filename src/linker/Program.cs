@@ -116,7 +116,7 @@ namespace AlreTro
                 if (module == null && !assembly.IsUnityEngineModule())
                     continue;
 
-                var members = assembly.AllDefinedTypes().SelectMany(t => t.Methods.Concat<IMemberDefinition>(t.Fields).Concat(t.Properties).Concat(t.Events).Concat(new[] { t }));
+                var members = assembly.AllDefinedTypes().SelectMany(MarkStep.TypeAndMembers);
                 foreach (var member in members.Where(m => m.CustomAttributes.Any(a => a.AttributeType.FullName == "UnityEngine.Scripting.RequiredByNativeCodeAttribute")))
                 {
                     if (context.EngineStripping.ShouldRegisterRequiredByNativeMarking)

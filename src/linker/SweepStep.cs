@@ -83,7 +83,7 @@ namespace AlreTro.Steps
                     if (!annotations.IsMarked(property.SetMethod))
                         property.SetMethod = null;
                 }
-                foreach (var member in type.Methods.Concat<IMemberDefinition>(type.Fields).Concat(type.Properties).Concat(type.Events).Concat(new[] { type }))
+                foreach (var member in MarkStep.TypeAndMembers(type))
                 {
                     foreach (var provider in MarkStep.AttributeProviders(member))
                         SweepAttributes(annotations, provider);
