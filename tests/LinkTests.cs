@@ -26,6 +26,7 @@ namespace AlreTro.Tests
         [Fact]
         public void ExtensionsKeepWhatTheirRulesName()
         {
+            Compile("Base", "public class Base {}");
             Compile("Lib", @"
 using System;
 using System.Runtime.InteropServices;
@@ -38,12 +39,13 @@ public class OtherAttribute : Attribute {}
 public class Il2CppSetOptionAttribute : Attribute {}
 public class Callbacks { [MonoPInvokeCallback, Other, Il2CppSetOption] public static void OnCall() {} [ContextStatic] public static int s_Value; }
 namespace Unity.Entities { public class ComponentSystem {} }
-public class MySystem : Unity.Entities.ComponentSystem {}");
+public class MySystem : Unity.Entities.ComponentSystem {}
+public class Derived : Base {}", "Base.dll");
             var app = Compile("App", @"public class App { public static void Run() {
-    System.Console.WriteLine(typeof(ComUser)); System.Console.WriteLine(typeof(UnityEngine.Native)); System.Console.WriteLine(typeof(MySystem));
+    System.Console.WriteLine(typeof(ComUser)); System.Console.WriteLine(typeof(UnityEngine.Native)); System.Console.WriteLine(typeof(MySystem)); System.Console.WriteLine(typeof(Derived));
     System.Console.WriteLine(typeof(System.Collections.BitArray)); System.Console.WriteLine(typeof(System.Net.WebRequest));
     Callbacks.OnCall(); Callbacks.s_Value = 1;
-    System.Security.Cryptography.CryptoConfig.CreateFromName(""SHA1""); } }", "Lib.dll", "System.dll");
+    System.Security.Cryptography.CryptoConfig.CreateFromName(""SHA1""); } }", "Lib.dll", "Base.dll", "System.dll");
 
             Assert.Equal(0, Link("--include-assembly=" + app, "--used-attrs-only", "--dotnetruntime=il2cpp").code);
             Assert.True(Has(Linked("Lib", "IComThing"), "Call") && Has(Linked("Lib", "ComUser"), "Call"));
@@ -58,6 +60,8 @@ public class MySystem : Unity.Entities.ComponentSystem {}");
             Assert.False(Has(Linked("Lib", "MySystem"), ".ctor"));
             Assert.False(Has(Linked("mscorlib", "System.Collections.BitArray"), "Clone"));
 
+            // A base type in an assembly that cannot be found is no component system.
+            File.Delete(Path.Combine(Dir, "Base.dll"));
             Assert.Equal(0, Link("--include-assembly=" + app, "--dotnetprofile=dots").code);
             Assert.True(Has(Linked("Lib", "MySystem"), ".ctor"));
             Assert.Equal(0, Link("--include-assembly=" + app, "--dotnetprofile=legacy").code);

@@ -28,7 +28,7 @@ namespace AlreTro.Steps.Marking
 
         internal static bool IsOrDerivesFromComponentSystemBase(TypeDefinition type)
         {
-            if (type.BaseType == null)
+            if (type?.BaseType == null)
                 return false;
 
             if (IsComponentSystemBase(type))
