@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using Mono.Cecil;
-using AlreTro.EngineStripping;
 
 namespace AlreTro.EngineStripping
 {

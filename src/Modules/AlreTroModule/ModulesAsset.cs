@@ -2,7 +2,6 @@ using NiceIO;
 using System.Collections.ObjectModel;
 using System.IO;
 using Newtonsoft.Json;
-using AlreTro.EngineStripping;
 
 namespace AlreTro.EngineStripping
 {
